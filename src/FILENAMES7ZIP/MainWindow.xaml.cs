@@ -179,12 +179,14 @@ namespace FILENAMES7ZIP
                             continue;
                         }
 
+                        if (alldata.IsDirectory) continue;
+
                         if(SkipFileIfExist==true)
                         {
                             if(File.Exists (DestFileName))
                             {
                                 log("file exist skip; " + DestFileName);
-                                break;
+                                continue;
                             }
                         }
 
@@ -197,9 +199,9 @@ namespace FILENAMES7ZIP
                             FileInfo srcfile = new FileInfo(Fileexist);
 
 
-                            if (!Directory.Exists(DestFolder))
+                            if (!Directory.Exists(Path.GetDirectoryName(DestFileName)))
                             {
-                                Directory.CreateDirectory(DestFolder);
+                                Directory.CreateDirectory(Path.GetDirectoryName(DestFileName));
                             }
 
                             srcfile.CopyTo(DestFileName, true);
@@ -264,9 +266,12 @@ namespace FILENAMES7ZIP
 
                 foreach (FileInfo foundFile in filesInDir)
                 {
-                    // Reads each candidate fully into memory; the uint result is widened to long
-                    // to compare with the entry's Crc.
-                    var newcrc = (long)Crc32Algorithm.Compute(File.ReadAllBytes(foundFile.FullName));
+                    // Reads each candidate in blocks, so files over 2 GB work too; the uint result
+                    // is widened to long to compare with the entry's Crc.
+                    uint crc = 0; var buffer = new byte[81920]; int read;
+                    using (var stream = File.OpenRead(foundFile.FullName))
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) crc = Crc32Algorithm.Append(crc, buffer, 0, read);
+                    var newcrc = (long)crc;
 
                     if (newcrc == CurrentCrc)
                     {
