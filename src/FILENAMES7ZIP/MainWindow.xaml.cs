@@ -271,9 +271,7 @@ namespace FILENAMES7ZIP
                     uint crc = 0; var buffer = new byte[81920]; int read;
                     using (var stream = File.OpenRead(foundFile.FullName))
                         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) crc = Crc32Algorithm.Append(crc, buffer, 0, read);
-                    var newcrc = (long)crc;
-
-                    if (newcrc == CurrentCrc)
+                    if (crc == CurrentCrc)
                     {
                         return foundFile.FullName;
                     }
