@@ -72,9 +72,9 @@ namespace FILENAMES7ZIP
         /// </summary>
         private string GetRelativePath(string Folder, string NasFolder)
         {
-            var CurrentFolder = NasFolder.LastIndexOf("\\") + 1;
+            var RootNameStart = NasFolder.LastIndexOf("\\") + 1;
 
-            return Folder.Substring(CurrentFolder);
+            return Folder.Substring(RootNameStart);
         }
         private void Process7zList(string Folder, string NasFolder)
         {
@@ -192,11 +192,11 @@ namespace FILENAMES7ZIP
 
 
                         //search
-                        var Fileexist = SearchForFile(alldata, RecoveryFolder);
-                        if (Fileexist != "")
+                        var FoundFilePath = SearchForFile(alldata, RecoveryFolder);
+                        if (FoundFilePath != "")
                         {
 
-                            FileInfo srcfile = new FileInfo(Fileexist);
+                            FileInfo srcfile = new FileInfo(FoundFilePath);
 
 
                             if (!Directory.Exists(Path.GetDirectoryName(DestFileName)))
@@ -215,7 +215,7 @@ namespace FILENAMES7ZIP
                             log("Stored file to ; " + DestFileName);
 
                             var newName = srcfile.DirectoryName + @"\_" + srcfile.Name;
-                            File.Move(Fileexist, newName);
+                            File.Move(FoundFilePath, newName);
                         }
                         else
                         {
