@@ -99,17 +99,15 @@ namespace FILENAMES7ZIP
                 DirectoryInfo DirInfo = new DirectoryInfo(Folder);
                 if (TmpSkipFolder == false)
                 {
+                    log("Reading folder; " + DirInfo.FullName);
+                    foreach (var item in DirInfo.EnumerateFiles("*.7z"))
                     {
-                        log("Reading folder; " + DirInfo.FullName);
-                        foreach (var item in DirInfo.EnumerateFiles("*.7z"))
-                        {
-                           Thread.Yield();
-                           Thread.Sleep(1);
-                            // stopall is checked only between archives and folders, so Stop takes
-                            // effect after the current archive is finished.
-                            if (stopall) return;
-                            ProcessFile(item, DirInfo.FullName, NasFolder);
-                        }
+                       Thread.Yield();
+                       Thread.Sleep(1);
+                        // stopall is checked only between archives and folders, so Stop takes
+                        // effect after the current archive is finished.
+                        if (stopall) return;
+                        ProcessFile(item, DirInfo.FullName, NasFolder);
                     }
                 }
 
